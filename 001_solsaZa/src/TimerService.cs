@@ -16,7 +16,7 @@ namespace _solsaZa
         private Timer timer;
         private String logfilepath;
         private System.ComponentModel.IContainer components;
-        private String AppPath = AppDomain.CurrentDomain.BaseDirectory;
+        private String AppPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         private long logfilemaxsize = 100000;
         System.Globalization.CultureInfo nfo = new System.Globalization.CultureInfo("en-US");
 
@@ -283,6 +283,7 @@ namespace _solsaZa
         {
             components = new System.ComponentModel.Container();
             this.ServiceName = "PELREMEXMeterSerive";
+            this.CanPauseAndContinue = true;
         }
     }
 }

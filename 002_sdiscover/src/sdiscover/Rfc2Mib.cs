@@ -22,7 +22,7 @@ namespace sdiscover
 
             for (int RFCNumber = RFCFirstNumber; RFCNumber <= RFCLastNumber; RFCNumber++)
             {
-                string FilenameIn = RFCPath + "\\rfc" + RFCNumber + ".txt";
+                string FilenameIn = RFCPath + Path.DirectorySeparatorChar + "rfc" + RFCNumber + ".txt";
                 
                 if (ExtractOnly || !File.Exists(FilenameIn))
                 {
@@ -208,7 +208,7 @@ namespace sdiscover
 
                             // The number is padded to four digits, so RFC 791 with module X gives
                             // "RFC0791_X.mib"; an existing file of that name is overwritten.
-                            string FilenameOut = MIBPath + "\\RFC" + RFCNumber.ToString().PadLeft(4,'0') + "_" + s + ".mib";
+                            string FilenameOut = MIBPath + Path.DirectorySeparatorChar + "RFC" + RFCNumber.ToString().PadLeft(4,'0') + "_" + s + ".mib";
 
                             using (StreamWriter sw = new StreamWriter(FilenameOut))
                             {

@@ -147,9 +147,9 @@ public class SNMPPacket
             // value.
             int DatagramLen = 6 + vbtRequestID.Length + vbtError.Length + vbtIndex.Length + vbtObjectID.Length;
             byte[] vbtPacketType = SNMPSequence((long)PacketType, DatagramLen);
-            int VarbindLen = 4 + vbtObjectID.Length;
+            int VarbindLen = 2 + vbtObjectID.Length;
             byte[] vbtVarbind = SNMPSequence(( long )SnmpType.Sequence, VarbindLen);
-            int VarbindListLen = 2 + vbtObjectID.Length;
+            int VarbindListLen = 4 + vbtObjectID.Length;
             byte[] vbtVarbindList = SNMPSequence(( long )SnmpType.Sequence, VarbindListLen);
 
 
@@ -808,7 +808,7 @@ public class Application
 
                     while ((myText = rTmpStream.ReadLine()) != null)
                     {
-                        backText = CheckDuplicate(myText, 1);
+                        backText = CheckDuplicate(myText, 0);
                         if (backText != "")
                         {
                             arrIplst.Add(backText);
@@ -951,7 +951,7 @@ public class Application
                         }
                     }
 
-                    do
+                    while (j <= j1start && j < 255)
                     {
                         Console.Write(".");
                         for (int loopindex = 0; loopindex < vMThrd.Length; loopindex++)
@@ -982,7 +982,7 @@ public class Application
                             }
                         }
                         Thread.Sleep(waitTime);
-                    } while (j <= j1start && j < 255);
+                    }
 
                     // Gives the last probes time to finish. Any still running after this are not
                     // logged.
