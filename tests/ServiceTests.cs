@@ -23,7 +23,12 @@ namespace Tests
                 var info = fakeTime == null ? new ProcessStartInfo("sh", "-c '" + command + "'") : new ProcessStartInfo("faketime", "-f '@" + fakeTime + "' " + command);
                 info.UseShellExecute = false;
                 host = Process.Start(info);
-                Assert.True(folder.WaitFor("solsaZa.log", "Timer Tick"));
+                if (!folder.WaitFor("solsaZa.log", "Timer Tick"))
+                {
+                    // A service that never ticks is stopped here, as no using block will.
+                    Dispose();
+                    Assert.Fail("no Timer Tick in solsaZa.log");
+                }
             }
 
             public void Signal(string name) { folder.Sh("kill -" + name + " $(cat lock)"); }
