@@ -8,10 +8,14 @@ namespace Tests
     public class MibTests
     {
         /// <summary>
-        /// A two-page RFC text whose module, indented by three spaces, runs across the page break.
+        /// A two-page RFC text whose module, indented by three spaces, runs across the page break,
+        /// after prose that uses the word DEFINITIONS.
         /// </summary>
         static readonly string Rfc = string.Join("\n",
             "Network Working Group",
+            "",
+            "   The DEFINITIONS in this memo use the ASN.1 subset of the SMI. The module below holds",
+            "   the first arcs of the registration tree, from the internet arc down to the system group.",
             "",
             "   BASE-MIB DEFINITIONS ::= BEGIN",
             "",

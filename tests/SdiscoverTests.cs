@@ -37,7 +37,8 @@ namespace Tests
         public void ScanFindsThePrinterAndStopsAtTheRangeEnd()
         {
             var folder = new Folder();
-            folder.Write("iprange.txt", "127.0.0.2,127.0.0.4");
+            // The second range runs from .253 of one subnet into the next.
+            folder.Write("iprange.txt", "127.0.0.2,127.0.0.4", "127.0.0.253,127.0.1.1");
             string output;
             using (new Printer(folder, "127.0.0.2"))
             {
@@ -46,6 +47,9 @@ namespace Tests
             Assert.Equal("127.0.0.2,Some Printer- rev 2,12345" + Environment.NewLine, folder.Read("discoverip.txt"));
             Assert.Contains("127.0.0.4 starting.", output);
             Assert.DoesNotContain("127.0.0.5", output);
+            Assert.Contains("127.0.0.254 starting.", output);
+            Assert.Contains("127.0.1.1 starting.", output);
+            Assert.DoesNotContain("127.0.1.2", output);
             Assert.Equal(new[] { "127.0.0.2" }, File.ReadAllLines(folder.Path("iplst.txt")));
         }
 

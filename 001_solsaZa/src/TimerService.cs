@@ -75,12 +75,14 @@ namespace _solsaZa
         }
         protected override void OnPause()
         {
+            timer.AutoReset = false;
             timer.Stop();
             Log("Service Paused");
         }
 
         protected override void OnContinue()
         {
+            timer.AutoReset = true;
             timer.Start();
             Log("Service Continued");
         }
@@ -189,8 +191,8 @@ namespace _solsaZa
                 Log(ex.Message);
             }
             // Also reached after a caught exception, so one failing pass does not end the
-            // schedule.
-            timer.Start();
+            // schedule; a pause or stop during the pass clears AutoReset and keeps it ended.
+            if (timer.AutoReset) timer.Start();
         }
 
         #region Loggers

@@ -229,9 +229,9 @@ namespace sdiscover
 
                 for (int i = idx; i >= 0; i--)
                 {
-                    // i stops where the preceding character is not a space, just after the end of
-                    // the name.
-                    if (i == 0 || (S[i - 1] != ' ' || S[i - 1] <= '\r' || S[i - 1] <= '\n'))
+                    // i stops where the preceding character is not a space or tab, just after the
+                    // end of the name; a line break stops it too.
+                    if (i == 0 || (S[i - 1] != ' ' && S[i - 1] != '\t'))
                     {
                         for (int j = i; j >= 0; j--)
                         {

@@ -18,8 +18,7 @@ namespace sdiscover
         /// </summary>
         public void DownloadAndExtract(string RFCPath, string MIBPath, string RFCUrl, int RFCFirstNumber, int RFCLastNumber, bool ExtractOnly)
         {
-            WebClient wc = new WebClient();
-
+            using (WebClient wc = new WebClient())
             for (int RFCNumber = RFCFirstNumber; RFCNumber <= RFCLastNumber; RFCNumber++)
             {
                 string FilenameIn = RFCPath + Path.DirectorySeparatorChar + "rfc" + RFCNumber + ".txt";
@@ -128,9 +127,9 @@ namespace sdiscover
                         while ( idx > 0 )
                         {
                             // 11 is the length of "DEFINITIONS"; BEGIN must follow within 128
-                            // characters.
+                            // characters, else the word is prose and the search moves on.
                             int pStart = SearchForBEGIN(FileContent, idx + 11, 128);
-                            if (pStart < 0) break;
+                            if (pStart < 0) { idx = FileContent.IndexOf("DEFINITIONS", idx + 11); continue; }
 
                             // 5 is the length of "BEGIN".
                             int pEnd = SearchForEND(FileContent, pStart + 5);
@@ -165,6 +164,7 @@ namespace sdiscover
 
                                 s = FileContent.Substring(j, end - j);
 
+                                idt = 0;
                                 while ( s[idt] == ' ' ) idt++;
 
                                 s = s.Trim();
@@ -251,7 +251,7 @@ namespace sdiscover
                     break;
                 }
 
-                Len -= i - Start;
+                Len -= i + 5 - Start;
                 Start = i + 5;
                 i = Buffer.IndexOf("BEGIN", Start, Len);
             }

@@ -934,7 +934,9 @@ public class Application
                 {
                     int j;
 
-                    j = j1end;
+                    // Subnets between the first and the last run from .1 to .254.
+                    j = (i == i1end) ? j1end : 1;
+                    int jLast = (i == i1start) ? j1start : 254;
 
                     // A pool of up to NUMTHREADS probes per third-octet value. Starts are spaced
                     // by waitTime so the probes do not all send at once.
@@ -945,13 +947,13 @@ public class Application
                         vMThrd[loopindex] = new MyThread(iip + "." + i.ToString() + "." + j.ToString() );
                         Thread.Sleep(waitTime);
                         j++;
-                        if (j > j1start|| j > 254)
+                        if (j > jLast|| j > 254)
                         {
                             break;
                         }
                     }
 
-                    while (j <= j1start && j < 255)
+                    while (j <= jLast && j < 255)
                     {
                         Console.Write(".");
                         for (int loopindex = 0; loopindex < vMThrd.Length; loopindex++)
@@ -973,7 +975,7 @@ public class Application
                                         }
                                         vMThrd[loopindex] = new MyThread(iip + "." + i.ToString() + "." + j.ToString() );
                                         j = j + 1;
-                                        if (j > j1start || j > 254)
+                                        if (j > jLast || j > 254)
                                         {
                                             break;
                                         }
