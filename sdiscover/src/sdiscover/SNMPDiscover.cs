@@ -13,7 +13,7 @@ using sdiscover.Properties;
 /*
  * class SNMPPacket    
  * class Application    
- * class MyThread    
+ * class ProbeThread    
  * class SNMPSocket    
  */
 namespace sdiscover
@@ -268,7 +268,7 @@ public class SNMPPacket
 
         /// <summary>
         /// The first two arcs 1.3 are packed into one number, 40 * 1 + 3 = 43, as BER requires.
-        /// Only the 1.3 prefix is handled; both OIDs in MyThread start with it.
+        /// Only the 1.3 prefix is handled; both OIDs in ProbeThread start with it.
         /// </summary>
         private byte[] SNMPObjectID(string Val)
         {
@@ -882,14 +882,14 @@ public class Application
         private static string CheckDuplicate(string iptext, int position)
         {
             string ip = "";
-            string[] aa;
+            string[] fields;
             try
             {
-                aa = iptext.Split(',');
+                fields = iptext.Split(',');
 
-                if (aa.Length > position)
+                if (fields.Length > position)
                 {
-                    ip = aa[position].Trim();
+                    ip = fields[position].Trim();
                     if (!IPCompare.IsValidIp(ip))
                     {
                         return "";
@@ -921,30 +921,30 @@ public class Application
                 }
 
                 string iip = endAddress.Substring(0, endAddress.LastIndexOf("."));
-                int j1start = Convert.ToInt32(endAddress.Substring(endAddress.LastIndexOf(".") + 1));
-                int i1start = Convert.ToInt32(iip.Substring(iip.LastIndexOf(".") + 1));
+                int lastHost = Convert.ToInt32(endAddress.Substring(endAddress.LastIndexOf(".") + 1));
+                int lastSubnet = Convert.ToInt32(iip.Substring(iip.LastIndexOf(".") + 1));
 
                 iip = startAddress.Substring(0, startAddress.LastIndexOf("."));
-                int j1end = Convert.ToInt32(startAddress.Substring(startAddress.LastIndexOf(".") + 1));
-                int i1end = Convert.ToInt32(iip.Substring(iip.LastIndexOf(".") + 1));
+                int firstHost = Convert.ToInt32(startAddress.Substring(startAddress.LastIndexOf(".") + 1));
+                int firstSubnet = Convert.ToInt32(iip.Substring(iip.LastIndexOf(".") + 1));
 
                 iip = iip.Substring(0, iip.LastIndexOf("."));
 
-                for (int i = i1end; i <= i1start; i++)
+                for (int i = firstSubnet; i <= lastSubnet; i++)
                 {
                     int j;
 
                     // Subnets between the first and the last run from .1 to .254.
-                    j = (i == i1end) ? j1end : 1;
-                    int jLast = (i == i1start) ? j1start : 254;
+                    j = (i == firstSubnet) ? firstHost : 1;
+                    int jLast = (i == lastSubnet) ? lastHost : 254;
 
                     // A pool of up to NUMTHREADS probes per third-octet value. Starts are spaced
                     // by waitTime so the probes do not all send at once.
-                    MyThread[] vMThrd = new MyThread[NUMTHREADS];
+                    ProbeThread[] probes = new ProbeThread[NUMTHREADS];
 
-                    for (int loopindex = 0; loopindex < vMThrd.Length; loopindex++)
+                    for (int loopindex = 0; loopindex < probes.Length; loopindex++)
                     {
-                        vMThrd[loopindex] = new MyThread(iip + "." + i.ToString() + "." + j.ToString() );
+                        probes[loopindex] = new ProbeThread(iip + "." + i.ToString() + "." + j.ToString() );
                         Thread.Sleep(waitTime);
                         j++;
                         if (j > jLast|| j > 254)
@@ -956,24 +956,24 @@ public class Application
                     while (j <= jLast && j < 255)
                     {
                         Console.Write(".");
-                        for (int loopindex = 0; loopindex < vMThrd.Length; loopindex++)
+                        for (int loopindex = 0; loopindex < probes.Length; loopindex++)
                         {
-                            if (vMThrd[loopindex] != null)
+                            if (probes[loopindex] != null)
                             {
                                     // A finished slot is logged if it answered as a printer, then
                                     // reused for the next address.
-                                    if ( vMThrd[loopindex].iFinish == 1)
+                                    if ( probes[loopindex].iFinish == 1)
                                     {
-                                        if (vMThrd[loopindex].iIsPrinter == 1)
+                                        if (probes[loopindex].iIsPrinter == 1)
                                         {
                                             StreamWriter dataFill = File.AppendText(logfilepath);
                                             // Log line is address,description,pagecount. The
                                             // description has had its commas replaced so the
                                             // fields stay separable.
-                                            dataFill.WriteLine(vMThrd[loopindex].thrd.Name + "," + vMThrd[loopindex].DeviceDescr + "," + vMThrd[loopindex].sPageCount);
+                                            dataFill.WriteLine(probes[loopindex].thrd.Name + "," + probes[loopindex].DeviceDescr + "," + probes[loopindex].sPageCount);
                                             dataFill.Close();
                                         }
-                                        vMThrd[loopindex] = new MyThread(iip + "." + i.ToString() + "." + j.ToString() );
+                                        probes[loopindex] = new ProbeThread(iip + "." + i.ToString() + "." + j.ToString() );
                                         j = j + 1;
                                         if (j > jLast || j > 254)
                                         {
@@ -990,14 +990,14 @@ public class Application
                     // logged.
                     Thread.Sleep(waitTime * 10);
 
-                    for (int loopindex = 0; loopindex < vMThrd.Length; loopindex++)
+                    for (int loopindex = 0; loopindex < probes.Length; loopindex++)
                     {
-                        if (vMThrd[loopindex] != null)
+                        if (probes[loopindex] != null)
                         {
-                            if ( vMThrd[loopindex].iFinish == 1 && vMThrd[loopindex].iIsPrinter == 1)
+                            if ( probes[loopindex].iFinish == 1 && probes[loopindex].iIsPrinter == 1)
                             {
                                 StreamWriter dataFill = File.AppendText(logfilepath);
-                                dataFill.WriteLine(vMThrd[loopindex].thrd.Name + "," + vMThrd[loopindex].DeviceDescr + "," + vMThrd[loopindex].sPageCount );
+                                dataFill.WriteLine(probes[loopindex].thrd.Name + "," + probes[loopindex].DeviceDescr + "," + probes[loopindex].sPageCount );
                                 dataFill.Close();
                             }
                         }
@@ -1056,7 +1056,7 @@ public class Application
 
     }
 //---------------------------------------------------------------------------
-class MyThread
+class ProbeThread
 {
         /// <summary>
         /// Printer-MIB page counter and host-resources device description OIDs.
@@ -1071,7 +1071,7 @@ class MyThread
         public string sPageCount = "";
 
 
-        public MyThread(string ip)
+        public ProbeThread(string ip)
         {
             thrd = new Thread(new ThreadStart(this.run));
             thrd.Name = ip;
