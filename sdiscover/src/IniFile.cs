@@ -53,7 +53,7 @@ public class IniFile
 		// Values longer than 254 characters come back cut short; a missing key or file yields the
 		// empty default.
 		StringBuilder temp = new StringBuilder(255);
-		int i = GetPrivateProfileString(Section,Key,"",temp,255, this.path);
+		GetPrivateProfileString(Section,Key,"",temp,255, this.path);
 		return temp.ToString();
 
 	}

@@ -36,7 +36,7 @@ namespace sdiscover
 
                     if (xMib != null)
                     {
-                        cPoint = xMib[A[i].ToString()] as string;
+                        cPoint = xMib[A[i]] as string;
                         if (cPoint == null)
                         {
                             fEnd = true;
@@ -48,7 +48,7 @@ namespace sdiscover
                     }
                 }
 
-                if (fEnd) cPoint = A[i].ToString();
+                if (fEnd) cPoint = A[i];
 
                 if (result != "") result += ".";
                 result += cPoint;

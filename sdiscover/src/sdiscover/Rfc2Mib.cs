@@ -56,7 +56,7 @@ namespace sdiscover
                         using (StreamReader sr = new StreamReader(FilenameIn))
                         {
                             // RFC pages are separated by form feed characters.
-                            A = (FileContent = sr.ReadToEnd()).Split((char) 12);
+                            A = (FileContent = sr.ReadToEnd()).Split('\f');
                         }
 
                         for (int i = 0; i < A.Length; i++)

@@ -94,7 +94,7 @@ public class SNMPPacket
                             // TimeTicks count hundredths of a second and a TimeSpan tick is 100
                             // ns, so each hundredth is 100000 ticks; 250 TimeTicks become 2.5
                             // seconds.
-                            Value = new TimeSpan(GetSNMPInteger(ref Packet, ref Pos, (byte )ValueType) * (long )100000);
+                            Value = new TimeSpan(GetSNMPInteger(ref Packet, ref Pos, (byte )ValueType) * 100000);
                             break;
                         case SnmpType.Opaque:
                             Value = GetSNMPInteger(ref Packet, ref Pos, (byte )ValueType);
@@ -336,17 +336,16 @@ public class SNMPPacket
         /// </summary>
         private int GetSNMPLength(ref byte[] Packet, ref int Pos)
         {
-            byte[] p = Packet;
             int Len;
 
-            Len = p[Pos++];
+            Len = Packet[Pos++];
             if (Len > 0x80)
             {
-                int Count = Len & (unchecked( (int) 0x7f));
+                int Count = Len & 0x7f;
                 Len = 0;
                 for (int i = 0; i <= Count - 1; i++)
                 {
-                    Len = (Len << 8) + (int )Packet[Pos++];
+                    Len = (Len << 8) + Packet[Pos++];
                 }
             }
 
@@ -359,7 +358,6 @@ public class SNMPPacket
         /// </summary>
         private long GetSNMPInteger(ref byte[] Packet, ref int Pos)
         {
-            byte[] p = Packet;
             int Len;
             long Val = 0L;
 
@@ -372,7 +370,7 @@ public class SNMPPacket
 
             for (int i = 0; i <= Len - 1; i++)
             {
-                Val = (Val << 8) + (int )((uint )Packet[Pos++]);
+                Val = (Val << 8) + Packet[Pos++];
             }
 
             return Val;
@@ -384,7 +382,6 @@ public class SNMPPacket
         /// </summary>
         private long GetSNMPInteger(ref byte[] Packet, ref int Pos, int Tag)
         {
-            byte[] p = Packet;
             int Len;
             long Val = 0L;
 
@@ -397,7 +394,7 @@ public class SNMPPacket
 
             for (int i = 0; i <= Len - 1; i++)
             {
-                Val = (Val << 8) + (int )((uint )Packet[Pos++]);
+                Val = (Val << 8) + Packet[Pos++];
             }
 
             return Val;
@@ -405,7 +402,6 @@ public class SNMPPacket
 
         private string GetSNMPString(ref byte[] Packet, ref int Pos)
         {
-            byte[] p = Packet;
             int Len;
             string Str;
             if (Packet[Pos++] != (byte )SnmpType.OctetString)
@@ -445,9 +441,9 @@ public class SNMPPacket
             // trailing NUL still reads as text.
             if (Len <= 8)
             {
-                for (int i = Pos; i <= ( int )(Pos + Len - 2); i++)
+                for (int i = Pos; i <= Pos + Len - 2; i++)
                 {
-                    if (( int )Packet[i] < 32)
+                    if (Packet[i] < 32)
                     {
                         Str = BitConverter.ToString(Packet, Pos, Len);
                         break; 
@@ -468,8 +464,6 @@ public class SNMPPacket
         /// </summary>
         private string GetSNMPNull(ref byte[] Packet, ref int Pos)
         {
-            byte[] p = Packet;
-
             if (Packet[ Pos++ ] != ( byte )SnmpType.Null)
             {
                 throw( new Exception("ASN.1 Null expected."));
@@ -481,8 +475,6 @@ public class SNMPPacket
 
         private string GetSNMPObjectID(ref byte[] Packet, ref int Pos)
         {
-            byte[] p = Packet;
-
             if (Packet[Pos++] != ( byte )
            SnmpType.ObjectIdentifier)
             {
@@ -494,7 +486,7 @@ public class SNMPPacket
             string Str = "";
             // Each arc is base-128 with the top bit set on all but its last byte; the inner loop
             // advances i over those continuation bytes.
-            for (int i = Pos; i <= (int )(Pos + Len - 1); i++)
+            for (int i = Pos; i <= Pos + Len - 1; i++)
             {
                 int Val = 0;
                 int Part;
@@ -530,7 +522,6 @@ public class SNMPPacket
         private int GetSNMPSequence(ref byte[] Packet, ref int Pos, int Tag)
         {
             int Len;
-            byte[] p = Packet;
 
             if (Packet[Pos++] != ( byte )Tag)
             {
@@ -546,7 +537,6 @@ public class SNMPPacket
         /// </summary>
         private string GetSNMPIPAddress(ref byte[] Packet, ref int Pos)
         {
-            byte[] p = Packet;
             if (Packet[Pos++] != ( byte )SnmpType.IPAddress)
             {
                 throw( new Exception("ASN.1 IPAddress expected."));
@@ -624,7 +614,7 @@ public class Application
         {
 
             //process current application path
-            AppPath = System.           AppDomain.CurrentDomain.BaseDirectory;
+            AppPath = AppDomain.CurrentDomain.BaseDirectory;
 
             
             // Another process with the same name ends this run, so overlapping scans never write
@@ -1087,8 +1077,6 @@ class ProbeThread
             //read settings from ini.file
             string BaseDirectory = System.AppDomain.CurrentDomain.BaseDirectory;
 
-            string logfilepath = BaseDirectory + "discoverip.txt";
-            
             try
             {
                 if (File.Exists(BaseDirectory + "sims.ini"))
@@ -1105,8 +1093,6 @@ class ProbeThread
                     }
                     catch { }
                 }
-
-                new MIB();
 
                 SNMPSocket Socket = new SNMPSocket();
                 // Set before the first Send, because the timeouts are applied only when the socket
@@ -1176,7 +1162,7 @@ class ProbeThread
             // port 161.
             if (HostAddress != Host)
             {
-                IPEndPoint = new IPEndPoint(Dns.GetHostAddresses(Host)[0], (int )161);
+                IPEndPoint = new IPEndPoint(Dns.GetHostAddresses(Host)[0], 161);
                 EndPoint = IPEndPoint;
                 HostAddress = Host;
             }
@@ -1193,9 +1179,8 @@ class ProbeThread
             // A reply larger than 10 KB makes ReceiveFrom throw. A timeout also throws here, so a
             // silent host surfaces as an exception to the caller.
             byte[] Packet = new byte[10 * 1024];
-            int ReadBytes = Socket.ReceiveFrom(Packet, ref EndPoint);
-            SNMP = new SNMPPacket(ref Packet);
-            return SNMP;
+            Socket.ReceiveFrom(Packet, ref EndPoint);
+            return new SNMPPacket(ref Packet);
         }
     }
 }
