@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Tests
@@ -29,6 +30,16 @@ namespace Tests
                     Dispose();
                     Assert.Fail("no Timer Tick in solsaZa.log");
                 }
+                // mono-service catches USR1, USR2 and TERM only once OnStart has returned, and a
+                // signal sent before that ends it; SigCgt shows when USR1 (bit 9) is caught.
+                string status = "/proc/" + folder.Read("lock").Trim() + "/status";
+                for (int i = 0; i < 300 && File.Exists(status) && !CatchesUsr1(status); i++) System.Threading.Thread.Sleep(100);
+            }
+
+            static bool CatchesUsr1(string status)
+            {
+                string caught = File.ReadAllLines(status).First(line => line.StartsWith("SigCgt:")).Substring(7).Trim();
+                return (Convert.ToUInt64(caught, 16) & 0x200) != 0;
             }
 
             public void Signal(string name) { folder.Sh("kill -" + name + " $(cat lock)"); }
